@@ -21,11 +21,18 @@ namespace KNmServiBD.Tests
 
         public ServidorDePrueba()
         {
+            Puerto = PuertoLibre();
+            Iniciar();
+        }
+
+        /// <summary>A port of 127.0.0.1 where nothing listens.</summary>
+        public static string PuertoLibre()
+        {
             TcpListener libre = new TcpListener(IPAddress.Loopback, 0);
             libre.Start();
-            Puerto = ((IPEndPoint)libre.LocalEndpoint).Port.ToString();
+            string puerto = ((IPEndPoint)libre.LocalEndpoint).Port.ToString();
             libre.Stop();
-            Iniciar();
+            return puerto;
         }
 
         void Iniciar()
@@ -127,6 +134,17 @@ namespace KNmServiBD.Tests
             string error;
             Assert.Equal(1, knm.ProgramLogin(new object[] { "ana", "" }, out salida, out error));
             Assert.Equal("Usuario o clave vacios", error);
+        }
+
+        [Fact]
+        public void ProgramLogin_sin_servidor_devuelve_0_y_el_error()
+        {
+            KNmServi knm = new KNmServi();
+            knm.Set_Appserver("127.0.0.1", ServidorDePrueba.PuertoLibre());
+            object salida;
+            string error;
+            Assert.Equal(0, knm.ProgramLogin(new object[] { "ana", "clave" }, out salida, out error));
+            Assert.Contains("refused", error);
         }
 
         [Fact]
