@@ -108,13 +108,6 @@ namespace KNmServiBD.Tests
             return tabla;
         }
 
-        static object[] Leer(KNmServi knm, string tabla)
-        {
-            int leidos;
-            object parametros = DBNull.Value, propietario = null;
-            return (object[])knm.AS_GetRecords(tabla, -1, out leidos, 0, null, ref parametros, ref propietario);
-        }
-
         [Fact]
         public void ProgramLogin_abre_la_sesion()
         {
@@ -266,7 +259,9 @@ namespace KNmServiBD.Tests
             string tabla = CrearTabla(knm, new object[] { 1L, "Ana" });
             object parametros = new object[] { "Eva", 1L }, propietario = null;
             knm.AS_Execute(tabla, "UPDATE " + tabla + " SET NOMBRE = ? WHERE CODIGO = ?", ref parametros, ref propietario);
-            Assert.Equal(new object[] { new object[] { 1L, "Eva" } }, Leer(knm, tabla));
+            int leidos;
+            parametros = DBNull.Value;
+            Assert.Equal(new object[] { new object[] { 1L, "Eva" } }, knm.AS_GetRecords(tabla, -1, out leidos, 0, null, ref parametros, ref propietario));
         }
 
         [Fact]
