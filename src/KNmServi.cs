@@ -44,7 +44,7 @@ namespace KNmServiBD
 
         /// <summary>
         /// Rebuilds the channel and logs in again with the cached input. A return of 1 from
-        /// ProgramLogin is treated as failure and surfaces the server's error text. If no login has
+        /// ProgramLogin is treated as failure and surfaces its error text. If no login has
         /// happened yet, g_data_in is null and the login call receives a null array.
         /// </summary>
         private void InicializaServer()
@@ -304,13 +304,13 @@ namespace KNmServiBD
             {                
                 p_data_out = 0;
                 p_txtError = e.Message;
-                return 0;
+                return 1;
             }
             catch (TimeoutException te)
             {
                 p_data_out = 0;
                 p_txtError = te.Message;
-                return 0;
+                return 1;
             }
             catch (Exception e)
             {
@@ -526,13 +526,17 @@ namespace KNmServiBD
         #endregion // STORED PROCEDURES
 
         /// <summary>
-        /// Replaces the channel without closing the previous one; the arguments are stored first so
-        /// later reconnects use the same endpoint settings.
+        /// Aborts the previous channel, which may be faulted, and replaces it; the arguments are
+        /// stored first so later reconnects use the same endpoint settings.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (this.com != null)
+            {
+                ((IClientChannel)this.com).Abort();
+            }
             this.com = new ServiceWrapper<IKNmServiWCF>(valueA, valueB).Channel;
         }
 

@@ -55,6 +55,9 @@ namespace KactusDiscovery
                 IMethodCallMessage llamada = (IMethodCallMessage)msg;
                 try
                 {
+                    // A channel not yet created has nothing to abort.
+                    if (canal == null && llamada.MethodName == "Abort")
+                        return new ReturnMessage(null, null, 0, llamada.LogicalCallContext, llamada);
                     if (canal == null)
                         canal = factory.CreateChannel();
                     object[] args = llamada.Args;

@@ -130,13 +130,13 @@ namespace KNmServiBD.Tests
         }
 
         [Fact]
-        public void ProgramLogin_sin_servidor_devuelve_0_y_el_error()
+        public void ProgramLogin_sin_servidor_devuelve_1_y_el_error()
         {
             KNmServi knm = new KNmServi();
             knm.Set_Appserver("127.0.0.1", ServidorDePrueba.PuertoLibre());
             object salida;
             string error;
-            Assert.Equal(0, knm.ProgramLogin(new object[] { "ana", "clave" }, out salida, out error));
+            Assert.Equal(1, knm.ProgramLogin(new object[] { "ana", "clave" }, out salida, out error));
             Assert.Contains("refused", error);
         }
 
@@ -321,7 +321,7 @@ namespace KNmServiBD.Tests
             Assert.Contains("ingrese nuevamente", Assert.Throws<COMException>(() => knm.BuscarFechaServidor()).Message);
             knm = Conectar();
             servidor.Reiniciar();
-            Assert.Equal(0, knm.ProgramLogin(new object[] { "ana", "clave" }, out salida, out error));
+            Assert.Equal(1, knm.ProgramLogin(new object[] { "ana", "clave" }, out salida, out error));
             Assert.False(string.IsNullOrEmpty(error));
         }
 
