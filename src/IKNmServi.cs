@@ -13,7 +13,7 @@ namespace KNmServiBD
     [ComVisible(true)]
     public interface IKNmServi
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string pStServidor, string pStPuerto);
         // STORED PROCEDURE
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
 

@@ -39,8 +39,8 @@ namespace KNmServiBD
         /// Connection arguments kept from the last Set_Appserver call, reused when the channel is
         /// rebuilt.
         /// </summary>
-        string g_valueA;
-        string g_valueB;
+        string g_servidor;
+        string g_puerto;
 
         /// <summary>
         /// Rebuilds the channel and logs in again with the cached input. A return of 1 from
@@ -49,7 +49,7 @@ namespace KNmServiBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(this.g_valueA, this.g_valueB);
+            Set_Appserver(this.g_servidor, this.g_puerto);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new COMException(g_Txterror);
@@ -529,15 +529,15 @@ namespace KNmServiBD
         /// Aborts the previous channel, which may be faulted, and replaces it; the arguments are
         /// stored first so later reconnects use the same endpoint settings.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string pStServidor, string pStPuerto)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_servidor = pStServidor;
+            g_puerto = pStPuerto;
             if (this.com != null)
             {
                 ((IClientChannel)this.com).Abort();
             }
-            this.com = new ServiceWrapper<IKNmServiWCF>(valueA, valueB).Channel;
+            this.com = new ServiceWrapper<IKNmServiWCF>(pStServidor, pStPuerto).Channel;
         }
 
         void OnChannelFaulted(object sender, EventArgs e) { }

@@ -13,17 +13,17 @@ using System.ServiceModel.Description;
 namespace KactusDiscovery
 {
     /// <summary>
-    /// Opens the channel to the application server: valueA is its host, valueB its port. The
+    /// Opens the channel to the application server: servidor is its host, puerto its port. The
     /// contract requires a session, which NetTcpBinding carries.
     /// </summary>
     public class ServiceWrapper<T>
     {
         public T Channel { get; private set; }
 
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string servidor, string puerto)
         {
             ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None),
-                new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/KNmServiWCF"));
+                new EndpointAddress("net.tcp://" + servidor + ":" + puerto + "/KNmServiWCF"));
             TiposConocidos.Aplicar(factory.Endpoint);
             Channel = (T)new CanalDiferido(factory).GetTransparentProxy();
         }
