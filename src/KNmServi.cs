@@ -24,7 +24,7 @@ namespace KNmServiBD
         /// Text appended to timeout and connection errors so the desktop user sees a re-login
         /// prompt instead of raw transport detail.
         /// </summary>
-        string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        string MensajeInactividad = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
         IKNmServiWCF com;
         public KNmServi() { }
 
@@ -170,7 +170,7 @@ namespace KNmServiBD
             }
             catch (TimeoutException te)
             {
-                throw new COMException(te.GetType().FullName +  Message);
+                throw new COMException(te.GetType().FullName +  MensajeInactividad);
             }
             catch (Exception e)
             {
@@ -195,7 +195,7 @@ namespace KNmServiBD
             }
             catch (TimeoutException te)
             {
-                throw new COMException(te.GetType().FullName + Message);
+                throw new COMException(te.GetType().FullName + MensajeInactividad);
             }
             catch (Exception e)
             {
@@ -222,7 +222,7 @@ namespace KNmServiBD
             }
             catch (TimeoutException te)
             {
-                throw new COMException(te.GetType().FullName + Message);
+                throw new COMException(te.GetType().FullName + MensajeInactividad);
             }
             catch (Exception e)
             {
@@ -247,7 +247,7 @@ namespace KNmServiBD
             }
             catch(TimeoutException te)
             {
-                throw new COMException(te.GetType().FullName + Message);
+                throw new COMException(te.GetType().FullName + MensajeInactividad);
             }
             catch (Exception e)
             {
@@ -271,7 +271,7 @@ namespace KNmServiBD
             }
             catch (TimeoutException te)
             {
-                throw new COMException(te.GetType().FullName + Message);
+                throw new COMException(te.GetType().FullName + MensajeInactividad);
             }
             catch (Exception e)
             {
@@ -344,11 +344,11 @@ namespace KNmServiBD
             }
             catch (CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + MensajeInactividad);
             }
             catch (TimeoutException te)
             {
-                throw new COMException(te.GetType().FullName + Message);
+                throw new COMException(te.GetType().FullName + MensajeInactividad);
             }
             catch (Exception e)
             {                
@@ -368,11 +368,11 @@ namespace KNmServiBD
             }
             catch (CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException te)
             {
-                throw new COMException(te.GetType().FullName + "  " + Message);
+                throw new COMException(te.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception e)
             {                
@@ -392,11 +392,11 @@ namespace KNmServiBD
             }
             catch (CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException te)
             {
-                throw new COMException(te.GetType().FullName + "  " + Message);
+                throw new COMException(te.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception e)
             {
@@ -419,11 +419,11 @@ namespace KNmServiBD
             }
             catch (CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException te)
             {
-                throw new COMException(te.GetType().FullName + "  " + Message);
+                throw new COMException(te.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception e)
             {
@@ -445,11 +445,11 @@ namespace KNmServiBD
             }
             catch (CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException te)
             {
-                throw new COMException(te.GetType().FullName + "  " + Message);
+                throw new COMException(te.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception e)
             {
@@ -470,11 +470,11 @@ namespace KNmServiBD
             }
             catch (CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException te)
             {
-                throw new COMException(te.GetType().FullName + "  " + Message);
+                throw new COMException(te.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception e)
             {
