@@ -207,8 +207,7 @@ namespace KNmServiBD
         {
             try
             {
-                object rtn = this.com.AS_GetParams(ProviderName, ref OwnerData);
-                return rtn;
+                return this.com.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (FaultException _e)
             {
@@ -217,8 +216,7 @@ namespace KNmServiBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                object rtn = this.com.AS_GetParams(ProviderName, ref OwnerData);
-                return rtn;
+                return this.com.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (TimeoutException te)
             {
@@ -436,8 +434,7 @@ namespace KNmServiBD
             try
             {
                 object[] generar = (object[])pDataIN;
-                int rtn = com.GenerarRMT(generar);
-                return rtn;
+                return com.GenerarRMT(generar);
             }
             catch (FaultException _e)
             {
